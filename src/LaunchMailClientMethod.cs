@@ -1,0 +1,8 @@
+namespace MailSender
+{
+	public enum LaunchMailClientMethod
+	{
+		Mapi,
+		Mailto,
+	}
+}
