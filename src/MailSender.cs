@@ -397,6 +397,8 @@ namespace MailSender
                     mail.Attachments.Add(new Attachment(fileName));
                 }
                 
+                // Releases the attachment files, so that they can be written again and deleted
+                using (mail.Attachments)
                 using (var smtp = new SmtpClient( MailSenderServer.Server, MailSenderServer.Port ))
                 {
                     smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
