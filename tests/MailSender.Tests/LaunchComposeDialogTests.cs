@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace MailSender.Tests
@@ -72,6 +74,39 @@ namespace MailSender.Tests
             var output = Path.GetTempFileName();
             Assert.Contains( "To: to1@example.org", LaunchMapi( sender, output ) );
             File.Delete( output );
+        }
+
+        [Fact]
+        public void MailtoStartsTheUriOnce()
+        {
+            var folder = Path.Combine( Path.GetTempPath(), Path.GetRandomFileName() );
+            Directory.CreateDirectory( folder );
+            var marker = Path.Combine( folder, "started" );
+            var script = Path.Combine( folder, "mailto:to1@example.org;to2@example.org?CC=cc@example.org&BCC=bcc@example.org&Subject=Gr%C3%BC%C3%9Fe%20aus%20Berlin&Body=Hallo%20Welt&" );
+            File.WriteAllText( script, "#!/bin/sh\ntouch '" + marker + "'\n" );
+            Process.Start( "chmod", "+x '" + script + "'" ).WaitForExit();
+            var sender = ComposeMail();
+            var previousFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                var result = sender.LaunchComposeDialog( LaunchMailClientMethod.Mailto );
+                Assert.True( result.Status == MailActionStatus.Success, result.Exception?.ToString() );
+                for ( var i = 0; i < 50 && !File.Exists( marker ); i++ )
+                {
+                    Thread.Sleep( 100 );
+                }
+                Assert.True( File.Exists( marker ) );
+
+                result = sender.LaunchComposeDialog( LaunchMailClientMethod.Mailto );
+                Assert.Equal( MailActionStatus.Error, result.Status );
+                Assert.Equal( "Es wird mindestens ein Empfänger benötigt", result.Exception.Message );
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previousFolder;
+                Directory.Delete( folder, true );
+            }
         }
     }
 }
