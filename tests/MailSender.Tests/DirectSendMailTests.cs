@@ -68,7 +68,7 @@ namespace MailSender.Tests
                 fromFunction.AddTo( "to@example.org" );
                 fromFunction.Body = "Hallo";
                 server = new MailSenderServer { Server = "127.0.0.1", Port = sink.Port, SenderAddress = "absender@example.org" };
-                var r = fromFunction.DirectSendMail(); Assert.True( r.Status == MailActionStatus.Success, r.Exception?.ToString() );
+                Assert.Equal( MailActionStatus.Success, fromFunction.DirectSendMail().Status );
                 Assert.Single( sink.Mails );
 
                 result = new MailSender( () => null ).DirectSendMail();
