@@ -62,11 +62,11 @@ uint32_t MAPISendMail(uintptr_t lhSession, uintptr_t ulUIParam, MapiMessage *lpM
         fprintf(out, "%s: %s\n", r->ulRecipClass <= 3 ? recip_class[r->ulRecipClass] : "?", r->lpszName);
     }
     fprintf(out, "Subject: %s\n", lpMessage->lpszSubject ? lpMessage->lpszSubject : "");
-    for (uint32_t i = 0; result == SUCCESS_SUCCESS && i < lpMessage->nFileCount; i++) {
+    for (uint32_t i = 0; i < lpMessage->nFileCount; i++) {
         FILE *f = fopen(lpMessage->lpFiles[i].lpszPathName, "rb");
         if (!f) {
             result = MAPI_E_ATTACHMENT_NOT_FOUND;
-            continue;
+            break;
         }
         long bytes = 0;
         while (fgetc(f) != EOF)
