@@ -201,19 +201,19 @@ namespace MailSender
             }
                 
 
-            if ( _attachments.Count > 0 )
-            {
-                var attachmentList = BuildAttachments();
-                var attachmentString = string.Join(";", attachmentList);
-                if (!string.IsNullOrWhiteSpace(attachmentString))
-                {
-                    uriString += "Attach=" + attachmentString + "&";
-                    uriString += "Attachment=" + attachmentString;
-                }
-            }
-
             try
             {
+                if ( _attachments.Count > 0 )
+                {
+                    var attachmentList = BuildAttachments();
+                    var attachmentString = string.Join(";", attachmentList);
+                    if (!string.IsNullOrWhiteSpace(attachmentString))
+                    {
+                        uriString += "Attach=" + attachmentString + "&";
+                        uriString += "Attachment=" + attachmentString;
+                    }
+                }
+
                 Process.Start(uriString);
 
 
@@ -298,6 +298,7 @@ namespace MailSender
             else
             {
                 Body = body;
+                BodyHtml = null;
             }
             
             if ( recipients != null )
@@ -411,10 +412,19 @@ namespace MailSender
 
                     // NOTE: Custom server certificate validation delegate
                     // for deal with self signed certificate error
-                    // (System.Net.Mail.SmtpException:Adresse des Remotezertifikats ist ungültig gemäß der Validierungsprozedur.)
+                    // (System.Net.Mail.SmtpException:Adresse des Remotezertifikats ist ungültig gemäß der Validierungsprozedur.),
+                    // for this send only: the process's own delegate is put back afterwards
+                    var certificateValidation = ServicePointManager.ServerCertificateValidationCallback;
                     ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
 
-                    smtp.Send( mail );
+                    try
+                    {
+                        smtp.Send( mail );
+                    }
+                    finally
+                    {
+                        ServicePointManager.ServerCertificateValidationCallback = certificateValidation;
+                    }
                     smtp.Dispose();
                 }
                 
@@ -602,7 +612,7 @@ namespace MailSender
                 catch (Exception)
                 {
                     _attachmentPaths = attachmentPaths;
-                    return attachmentPaths;
+                    throw;
                 }
 
             }

@@ -37,11 +37,11 @@ namespace MailSender.Model
         [System.Obsolete ( "Property is deprecated, please use Property Credentials instead." )]
         public string Username
         {
-            get => Credentials.UserName;
+            get => Credentials?.UserName ?? _username;
             set
             {
                 _username = value;
-                if( !string.IsNullOrWhiteSpace( _username ) && !string.IsNullOrWhiteSpace( _username ) )
+                if( !string.IsNullOrWhiteSpace( _username ) && !string.IsNullOrWhiteSpace( _password ) )
                 {
                     Credentials = new NetworkCredential( _username, _password );
                 }
@@ -54,11 +54,11 @@ namespace MailSender.Model
         [System.Obsolete ( "Property is deprecated, please use Property Credentials instead." )]
         public string Password
         {
-            get => Credentials.Password;
+            get => Credentials?.Password ?? _password;
             set
             {
                 _password = value;
-                if( !string.IsNullOrWhiteSpace( _username ) && !string.IsNullOrWhiteSpace( _username ) )
+                if( !string.IsNullOrWhiteSpace( _username ) && !string.IsNullOrWhiteSpace( _password ) )
                 {
                     Credentials = new NetworkCredential( _username, _password );
                 }

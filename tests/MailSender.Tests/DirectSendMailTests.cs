@@ -27,6 +27,7 @@ namespace MailSender.Tests
                     new List<string> { "cc@example.org" }, new List<string> { "bcc@example.org" } );
 
                 Assert.Equal( MailActionStatus.Success, result.Status );
+                Assert.Null( ServicePointManager.ServerCertificateValidationCallback );
                 var mail = Assert.Single( sink.Mails );
                 Assert.Equal( "<absender@example.org>", mail.From );
                 Assert.Equal( new[] { "<to1@example.org>", "<to2@example.org>", "<cc@example.org>", "<bcc@example.org>" }, mail.Recipients );
@@ -63,11 +64,22 @@ namespace MailSender.Tests
                 Assert.Equal( "'Sender' can't be empty", result.Exception.Message );
                 Assert.Empty( sink.Mails );
 
+                var unwritable = new MailSender( "127.0.0.1", sink.Port, new NetworkCredential() );
+                unwritable.SetFrom( "absender@example.org" );
+                unwritable.AddAttachment( new byte[] { 1 }, "missing-folder/data.txt" );
+                result = unwritable.DirectSendMail( "Betreff", "Hallo", new List<string> { "to@example.org" } );
+                Assert.IsType<DirectoryNotFoundException>( result.Exception );
+                Assert.Empty( sink.Mails );
+
                 MailSenderServer server = null;
                 var fromFunction = new MailSender( () => server );
                 fromFunction.AddTo( "to@example.org" );
                 fromFunction.Body = "Hallo";
                 server = new MailSenderServer { Server = "127.0.0.1", Port = sink.Port, SenderAddress = "absender@example.org" };
+#pragma warning disable 618
+                Assert.Null( server.Username );
+                Assert.Null( server.Password );
+#pragma warning restore 618
                 Assert.Equal( MailActionStatus.Success, fromFunction.DirectSendMail().Status );
                 Assert.Single( sink.Mails );
 

@@ -101,6 +101,10 @@ namespace MailSender.Tests
                 result = sender.LaunchComposeDialog( LaunchMailClientMethod.Mailto );
                 Assert.Equal( MailActionStatus.Error, result.Status );
                 Assert.Equal( "Es wird mindestens ein Empfänger benötigt", result.Exception.Message );
+
+                sender = ComposeMail();
+                sender.AddAttachment( new byte[] { 1 }, "missing-folder/data.txt" );
+                Assert.IsType<DirectoryNotFoundException>( sender.LaunchComposeDialog( LaunchMailClientMethod.Mailto ).Exception );
             }
             finally
             {
