@@ -464,7 +464,7 @@ namespace MailSender
                 return new MailActionResult( MailActionStatus.Error,
                     new Exception("Could not set sender"));
             }
-            return new MailActionResult( MailActionStatus.Success );;
+            return new MailActionResult( MailActionStatus.Success );
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace MailSender
                 {
                     fileName = overrideFileName;
                 }
-                var fileBytes = File.ReadAllBytes( filePath.ToString() );
+                var fileBytes = File.ReadAllBytes( filePath );
                 _attachments.Add( fileName, fileBytes );
             }
             catch (Exception ex)
